@@ -1,0 +1,129 @@
+using BepInEx.Configuration;
+using UnityEngine;
+
+namespace PingMaker.Configuration
+{
+    /// <summary>
+    /// Static holder for every bound setting. Each field stays null until Init runs, so nothing may
+    /// read .Value before the plugin's Awake has called Init.
+    /// </summary>
+    public static class ModConfig
+    {
+        public static ConfigEntry<KeyCode> Key_PingLocation;
+        public static ConfigEntry<KeyCode> Key_PingCreature;
+        public static ConfigEntry<KeyCode> Key_ClearPings;
+        public static ConfigEntry<KeyCode> Key_ToggleMenu;
+
+        public static ConfigEntry<KeyCode> Key_RadialMenu;
+
+        public static ConfigEntry<float> PingDuration;
+        public static ConfigEntry<float> PingMaxDistance;
+        public static ConfigEntry<float> SoundDistance;
+
+        public static ConfigEntry<string> PreferredColor;
+        public static ConfigEntry<float> Key_Red;
+        public static ConfigEntry<float> Key_Green;
+        public static ConfigEntry<float> Key_Blue;
+
+        public static ConfigEntry<bool> ShowPlayerName;
+        public static ConfigEntry<bool> ShowDistance;
+        public static ConfigEntry<float> MarkerScale;
+
+        public static ConfigEntry<bool> ShowOffscreenArrow;
+
+        // Опции отметок существ
+        public static ConfigEntry<int> CreatureReticleColorMode;
+        public static ConfigEntry<int> ReticleArrowStyle;
+        public static ConfigEntry<int> TargetReticleMode;
+        public static ConfigEntry<string> ArrowColorHex;
+
+        // Новые опции сторонних мод-плагинов
+        public static ConfigEntry<bool> ShowPlayerMapIcons;
+        public static ConfigEntry<int> PlayerMapIconScale; // 1 (10px), 2 (15px), 3 (20px)
+        public static ConfigEntry<int> MapIconStyle;
+
+        /// <summary>
+        /// Section and key strings are the stored identity of each setting. Renaming one leaves the
+        /// old value behind in the file, and the entry starts again from its default.
+        /// </summary>
+        public static void Init(ConfigFile config)
+        {
+            Key_PingLocation = config.Bind("Keys", "KeyPingLocation", KeyCode.Mouse2,
+                "Кнопка мыши для стандартного пинга местности (1 = ПКМ, 2 = СКМ, 3 = Mouse 4, 4 = Mouse 5, 5 = Mouse 5)");
+            Key_PingCreature = config.Bind("Keys", "KeyPingCreature", KeyCode.Mouse3,
+                "Кнопка мыши для пинга существ и боссов (1 = ПКМ, 2 = СКМ, 3 = Mouse 4, 4 = Mouse 5, 5 = Mouse 5)");
+            Key_ClearPings = config.Bind("Keys", "KeyClearPings", KeyCode.LeftAlt,
+                "Очистка всех своих пингов");
+            Key_ToggleMenu = config.Bind("Keys", "KeyToggleMenu", KeyCode.P,
+                "Открыть/Закрыть меню пингов");
+            Key_RadialMenu = config.Bind("Keys", "KeyRadialMenu", KeyCode.Mouse4,
+                "Кнопка мыши для вызова кругового меню пингов (Mouse 1 = ПКМ, Mouse 2 = СКМ, Mouse 3 = Mouse 4, Mouse 4 = Mouse 5, Mouse 5 = Mouse 5)");
+
+            // With AcceptableValueRange, BepInEx clamps out-of-range values, so a locally bound
+            // duration stays within 10 to 50 seconds. The 20-second fallback in PingMarker3D only
+            // matters for durations of zero or less carried in ping data.
+            PingDuration = config.Bind("Settings", "PingDuration", 20f,
+                new ConfigDescription("Продолжительность жизни отметки (секунд)", new AcceptableValueRange<float>(10f, 50f)));
+            PingMaxDistance = config.Bind("Settings", "PingMaxDistance", 50f,
+                new ConfigDescription("Максимальная дальность отправки пинга", new AcceptableValueRange<float>(5f, 200f)));
+            SoundDistance = config.Bind("Settings", "SoundDistance", 25f,
+                new ConfigDescription("Дальность воспроизведения звука пинга", new AcceptableValueRange<float>(5f, 100f)));
+
+            // Free-form string with no validation here, so whatever parses it has to cope with
+            // unknown names and malformed hex.
+            PreferredColor = config.Bind("Settings", "PreferredColor", "Red",
+                "Цвет пингов (Red, Green, Blue, Yellow, Cyan, Magenta, Orange, White, Black или HEX #RRGGBB)");
+
+            // Each channel is bound separately and clamped to 0..1. The default 1/0/0 matches the
+            // default "Red" name above.
+            Key_Red = config.Bind("Settings", "Key_Red", 1.0f,
+                new ConfigDescription("Красная компонента цвета (0.0 - 1.0)", new AcceptableValueRange<float>(0f, 1f)));
+            Key_Green = config.Bind("Settings", "Key_Green", 0f,
+                new ConfigDescription("Зеленая компонента цвета (0.0 - 1.0)", new AcceptableValueRange<float>(0f, 1f)));
+            Key_Blue = config.Bind("Settings", "Key_Blue", 0f,
+                new ConfigDescription("Синяя компонента цвета (0.0 - 1.0)", new AcceptableValueRange<float>(0f, 1f)));
+
+            // Besides the marker size, PingMarker3D multiplies its 50 px screen-edge padding by
+            // this value. At 3 a marker keeps 150 px from every edge.
+            MarkerScale = config.Bind("Settings", "MarkerScale", 1.2f,
+                new ConfigDescription("Масштаб (размер) 3D иконки перекрестия на экране", new AcceptableValueRange<float>(0.5f, 3f)));
+
+            ShowPlayerName = config.Bind("Settings", "ShowPlayerName", true,
+                "Отображать имя автора пинга под перекрестием");
+
+            ShowDistance = config.Bind("Settings", "ShowDistance", true,
+                "Отображать расстояние до цели над перекрестием");
+
+            ShowOffscreenArrow = config.Bind("Settings", "ShowOffscreenArrow", true,
+                "Отображать 3D направляющую стрелку, указывающую в сторону пинга, если цель за пределами экрана");
+
+            // Integer modes checked only by the range. Adding a mode means raising the upper bound
+            // here too, or BepInEx will clamp the new value away.
+            CreatureReticleColorMode = config.Bind("Settings", "CreatureReticleColorMode", 0,
+                new ConfigDescription("Режим цвета красных перекрестий для существ и боссов (0 - Пинк, 1 - Ярко-красный, 2 - Красное боевое свечение, 3 - Кастомный цвет)", new AcceptableValueRange<int>(0, 3)));
+
+            // PingMarker3D treats 0 as diagonal and any other value as vertical. It reads this
+            // every frame, so a change applies to markers already on screen.
+            ReticleArrowStyle = config.Bind("Settings", "ReticleArrowStyle", 0,
+                new ConfigDescription("Стиль направленной стрелки для существ и боссов (0 - По диагонали (45°), 1 - Вертикальный)", new AcceptableValueRange<int>(0, 1)));
+
+            // Only value 2 changes anything in PingMarker3D: the creature ring and arrow are not
+            // built at all. Modes 0 and 1 both build them, and the choice is fixed when each
+            // marker is created.
+            TargetReticleMode = config.Bind("Settings", "TargetReticleMode", 0,
+                new ConfigDescription("Режим индикаторов захвата цели для существ и боссов (0 - Стандартный, 1 - Анимированный динамика мощи, 2 - Минималистичный чистый без лишних элементов)", new AcceptableValueRange<int>(0, 2)));
+            ArrowColorHex = config.Bind("Settings", "ArrowColorHex", "#ffffff",
+                "Пользовательский цвет направляющей стрелки в формате HEX (например #ff0000)");
+
+            // Off by default, so player map icons appear only after the user opts in.
+            ShowPlayerMapIcons = config.Bind("Settings", "ShowPlayerMapIcons", false,
+                "Включить/Отключить иконки других связанных игроков на вашей графической карте (Minimap) и большой карте");
+
+            PlayerMapIconScale = config.Bind("Settings", "PlayerMapIconScale", 2,
+                new ConfigDescription("Масштаб иконок игроков на карте (1 - 10x10, 2 - 15x15, 3 - 20x20)", new AcceptableValueRange<int>(1, 3)));
+
+            MapIconStyle = config.Bind("Settings", "MapIconStyle", 0,
+                new ConfigDescription("Форма иконок игроков на карте (0 - Круглая (Circle), 1 - Ромб (Diamond))", new AcceptableValueRange<int>(0, 1)));
+        }
+    }
+}

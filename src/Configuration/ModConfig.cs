@@ -9,15 +9,15 @@ namespace PingMaker.Configuration
     /// </summary>
     public static class ModConfig
     {
-        public static ConfigEntry<KeyCode> Key_PingLocation;
-        public static ConfigEntry<KeyCode> Key_PingCreature;
+        public static ConfigEntry<KeyCode> PingKey;
+        public static ConfigEntry<KeyCode> AlternativePingKey;
         public static ConfigEntry<KeyCode> Key_ClearPings;
-        public static ConfigEntry<KeyCode> Key_ToggleMenu;
+        public static ConfigEntry<KeyCode> SettingsKey;
 
         public static ConfigEntry<KeyCode> Key_RadialMenu;
 
         public static ConfigEntry<float> PingDuration;
-        public static ConfigEntry<float> PingMaxDistance;
+        public static ConfigEntry<float> MaxPingDistance;
         public static ConfigEntry<float> SoundDistance;
 
         public static ConfigEntry<string> PreferredColor;
@@ -38,9 +38,26 @@ namespace PingMaker.Configuration
         public static ConfigEntry<string> ArrowColorHex;
 
         // Новые опции сторонних мод-плагинов
-        public static ConfigEntry<bool> ShowPlayerMapIcons;
+        public static ConfigEntry<bool> ColorizeMapPlayers;
         public static ConfigEntry<int> PlayerMapIconScale; // 1 (10px), 2 (15px), 3 (20px)
         public static ConfigEntry<int> MapIconStyle;
+
+        // Личный цвет игрока, колесо цвета, лимиты пингов и звук
+        public static ConfigEntry<int> ActiveColorIndex;
+        public static ConfigEntry<Color> CustomPlayerColor;
+        public static ConfigEntry<string> CustomColorHex;
+        public static ConfigEntry<float> HoldTimeForMenu;
+        public static ConfigEntry<bool> EnableRadialColorMenu;
+        public static ConfigEntry<int> MaxActivePingsPerPlayer;
+        public static ConfigEntry<float> CreatureHighlightDuration;
+        public static ConfigEntry<bool> SyncToMinimap;
+        public static ConfigEntry<float> AudioVolume;
+        public static ConfigEntry<float> MyPingVolume;
+        public static ConfigEntry<float> OthersPingVolume;
+        public static ConfigEntry<bool> MuteOtherPlayersPings;
+        public static ConfigEntry<int> PingSoundPreset;
+
+        private static ConfigFile s_config;
 
         /// <summary>
         /// Section and key strings are the stored identity of each setting. Renaming one leaves the
@@ -48,13 +65,15 @@ namespace PingMaker.Configuration
         /// </summary>
         public static void Init(ConfigFile config)
         {
-            Key_PingLocation = config.Bind("Keys", "KeyPingLocation", KeyCode.Mouse2,
+            s_config = config;
+
+            PingKey = config.Bind("Keys", "KeyPingLocation", KeyCode.Mouse2,
                 "Кнопка мыши для стандартного пинга местности (1 = ПКМ, 2 = СКМ, 3 = Mouse 4, 4 = Mouse 5, 5 = Mouse 5)");
-            Key_PingCreature = config.Bind("Keys", "KeyPingCreature", KeyCode.Mouse3,
+            AlternativePingKey = config.Bind("Keys", "KeyPingCreature", KeyCode.Mouse3,
                 "Кнопка мыши для пинга существ и боссов (1 = ПКМ, 2 = СКМ, 3 = Mouse 4, 4 = Mouse 5, 5 = Mouse 5)");
             Key_ClearPings = config.Bind("Keys", "KeyClearPings", KeyCode.LeftAlt,
                 "Очистка всех своих пингов");
-            Key_ToggleMenu = config.Bind("Keys", "KeyToggleMenu", KeyCode.P,
+            SettingsKey = config.Bind("Keys", "KeyToggleMenu", KeyCode.P,
                 "Открыть/Закрыть меню пингов");
             Key_RadialMenu = config.Bind("Keys", "KeyRadialMenu", KeyCode.Mouse4,
                 "Кнопка мыши для вызова кругового меню пингов (Mouse 1 = ПКМ, Mouse 2 = СКМ, Mouse 3 = Mouse 4, Mouse 4 = Mouse 5, Mouse 5 = Mouse 5)");
@@ -64,7 +83,7 @@ namespace PingMaker.Configuration
             // matters for durations of zero or less carried in ping data.
             PingDuration = config.Bind("Settings", "PingDuration", 20f,
                 new ConfigDescription("Продолжительность жизни отметки (секунд)", new AcceptableValueRange<float>(10f, 50f)));
-            PingMaxDistance = config.Bind("Settings", "PingMaxDistance", 50f,
+            MaxPingDistance = config.Bind("Settings", "PingMaxDistance", 50f,
                 new ConfigDescription("Максимальная дальность отправки пинга", new AcceptableValueRange<float>(5f, 200f)));
             SoundDistance = config.Bind("Settings", "SoundDistance", 25f,
                 new ConfigDescription("Дальность воспроизведения звука пинга", new AcceptableValueRange<float>(5f, 100f)));
@@ -116,7 +135,7 @@ namespace PingMaker.Configuration
                 "Пользовательский цвет направляющей стрелки в формате HEX (например #ff0000)");
 
             // Off by default, so player map icons appear only after the user opts in.
-            ShowPlayerMapIcons = config.Bind("Settings", "ShowPlayerMapIcons", false,
+            ColorizeMapPlayers = config.Bind("Settings", "ShowPlayerMapIcons", false,
                 "Включить/Отключить иконки других связанных игроков на вашей графической карте (Minimap) и большой карте");
 
             PlayerMapIconScale = config.Bind("Settings", "PlayerMapIconScale", 2,
@@ -124,6 +143,45 @@ namespace PingMaker.Configuration
 
             MapIconStyle = config.Bind("Settings", "MapIconStyle", 0,
                 new ConfigDescription("Форма иконок игроков на карте (0 - Круглая (Circle), 1 - Ромб (Diamond))", new AcceptableValueRange<int>(0, 1)));
+
+            // -1 means the custom colour; any other value is a PlayerColors.Palette Id.
+            ActiveColorIndex = config.Bind("Settings", "ActiveColorIndex", 0,
+                "Личный цвет игрока: номер цвета палитры (0-7) или -1 для своего цвета");
+            CustomPlayerColor = config.Bind("Settings", "CustomPlayerColor", PlayerColors.Palette[0].Color,
+                "Свой уникальный цвет игрока (используется при ActiveColorIndex = -1)");
+            CustomColorHex = config.Bind("Settings", "CustomColorHex", ColorUtility.ToHtmlStringRGB(PlayerColors.Palette[0].Color),
+                "HEX-код своего цвета (шесть цифр без #)");
+
+            HoldTimeForMenu = config.Bind("Settings", "HoldTimeForMenu", 0.3f,
+                "Время удержания клавиши пинга (секунд) до открытия колеса цвета");
+            EnableRadialColorMenu = config.Bind("Settings", "EnableRadialColorMenu", true,
+                "Открывать круговое меню цвета при удержании клавиши пинга");
+
+            MaxActivePingsPerPlayer = config.Bind("Settings", "MaxActivePingsPerPlayer", 3,
+                "Максимум одновременных пингов от одного игрока");
+            CreatureHighlightDuration = config.Bind("Settings", "CreatureHighlightDuration", 18f,
+                new ConfigDescription("Длительность подсветки отмеченного существа (секунд)", new AcceptableValueRange<float>(5f, 30f)));
+            SyncToMinimap = config.Bind("Settings", "SyncToMinimap", true,
+                "Дублировать пинг временной отметкой на миникарте");
+
+            AudioVolume = config.Bind("Settings", "AudioVolume", 0.8f,
+                new ConfigDescription("Общая громкость звуков пингов", new AcceptableValueRange<float>(0f, 1f)));
+            MyPingVolume = config.Bind("Settings", "MyPingVolume", 0.5f,
+                new ConfigDescription("Громкость моих пингов", new AcceptableValueRange<float>(0f, 1f)));
+            OthersPingVolume = config.Bind("Settings", "OthersPingVolume", 0.5f,
+                new ConfigDescription("Громкость пингов других игроков", new AcceptableValueRange<float>(0f, 1f)));
+            MuteOtherPlayersPings = config.Bind("Settings", "MuteOtherPlayersPings", false,
+                "Полностью отключить звуки пингов от других игроков");
+            PingSoundPreset = config.Bind("Settings", "PingSoundPreset", 0,
+                new ConfigDescription("Стиль звука пинга (0 - Мягкий щелчок, 1 - Кристальный звон, 2 - Рог викингов, 3 - Деревянный стук, 4 - Без звука)", new AcceptableValueRange<int>(0, PingMaker.Core.ProceduralAudio.PresetCount - 1)));
+        }
+
+        /// <summary>
+        /// Writes every bound setting to the file that Init was given.
+        /// </summary>
+        public static void Save()
+        {
+            s_config?.Save();
         }
     }
 }

@@ -54,14 +54,14 @@ namespace PingMaker.UI
                     }
                 }
 
-                var tmpText = s_buttonObj.GetComponentInChildren<TMP_Text>();
+                var tmpText = s_buttonObj.GetComponentInChildren<TMP_Text>(true);
                 if (tmpText != null)
                 {
                     tmpText.text = "ᚱ PingMaker";
                 }
                 else
                 {
-                    var text = s_buttonObj.GetComponentInChildren<Text>();
+                    var text = s_buttonObj.GetComponentInChildren<Text>(true);
                     if (text != null)
                     {
                         text.text = "ᚱ PingMaker";

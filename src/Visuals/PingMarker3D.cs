@@ -333,13 +333,14 @@ namespace PingMaker.Visuals
 
             // Ориентация экранных координат
             Vector3 screenPos = cam.WorldToScreenPoint(worldPos);
-            // When z is 0 or less, x and y are negated, and isBehind alone sends the marker down
-            // the edge-arrow path.
+            // When z is 0 or less, the projection comes out mirrored through the screen centre, so
+            // x and y are mirrored back, and isBehind alone sends the marker down the edge-arrow
+            // path.
             bool isBehind = screenPos.z <= 0f;
             if (isBehind)
             {
-                screenPos.x = -screenPos.x;
-                screenPos.y = -screenPos.y;
+                screenPos.x = cam.pixelWidth - screenPos.x;
+                screenPos.y = cam.pixelHeight - screenPos.y;
             }
 
             float screenW = cam.pixelWidth > 0 ? cam.pixelWidth : Screen.width;

@@ -128,7 +128,7 @@ namespace PingMaker.Example
                     ZNet.instance.SetPeer(a[1], new Vector3(P(a[2]), P(a[3]), P(a[4])));
                     break;
                 case "rpc":
-                    ZRoutedRpc.instance.Deliver(ZNet.instance.GetPeerID(a[1]), a[2], a.Skip(3).Select(s => int.TryParse(s, out int n) ? (object)n : s).ToArray());
+                    ZRoutedRpc.instance.Deliver(ZNet.instance.GetPeerID(a[1]), a[2], a.Skip(3).ToArray<object>());
                     break;
                 case "peerping":
                     ColorUtility.TryParseHtmlString("#" + a[5], out Color color);
@@ -204,10 +204,11 @@ namespace PingMaker.Example
                     sb.AppendLine($"[UI] {Path(graphic.transform)} {V2(ScreenPoint(graphic.transform))}{text} цвет {Hex(graphic.color)}{(Mathf.Abs(turn) > 0.5f ? " поворот " + F(turn) : "")}");
                 }
             }
-            foreach (var control in GUI.Drawn)
+            // The last frame's controls, unless that frame closed the window.
+            foreach (var control in PingMaker.UI.PingSettingsGUI.IsOpen ? GUI.Drawn : new List<GUI.Control>())
             {
                 string value = control.Kind == "Slider" ? " = " + F(control.Value) : control.Kind == "Toggle" ? (control.On ? " [x]" : " [ ]") : "";
-                sb.AppendLine($"[окно] {control.Kind}: {control.Text}{value}");
+                sb.AppendLine($"[окно] {control.Kind}: {control.Text?.Replace("\n", " / ")}{value}");
             }
             var map = Minimap.instance;
             if (map != null)

@@ -164,8 +164,11 @@ public class ZRoutedRpc : MonoBehaviour
     }
 
     public void Register(string name, Action<long> f) => m_functions[name] = (sender, args) => f(sender);
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0]);
-    public void Register<T1, T2>(string name, Action<long, T1, T2> f) => m_functions[name] = (sender, args) => f(sender, (T1)args[0], (T2)args[1]);
+    public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, args) => f(sender, Arg<T>(args[0]));
+    public void Register<T1, T2>(string name, Action<long, T1, T2> f) => m_functions[name] = (sender, args) => f(sender, Arg<T1>(args[0]), Arg<T2>(args[1]));
+
+    // An argument is read as the type the handler takes, as a package's reader would.
+    private static T Arg<T>(object arg) => arg is T value ? value : (T)Convert.ChangeType(arg, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
 
     // Target 0 is everybody, this client included.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)

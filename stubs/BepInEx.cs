@@ -154,8 +154,6 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
         private readonly Dictionary<string, string> m_stored = new Dictionary<string, string>();
 
-        public string ConfigFilePath => m_path;
-
         public ConfigFile(string configPath)
         {
             m_path = configPath;

@@ -416,9 +416,6 @@ namespace UnityEngine
         }
 
         public Transform root => m_parent == null ? this : m_parent.root;
-        public int childCount => m_children.Count;
-
-        public Transform GetChild(int index) => m_children[index];
 
         public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
 

@@ -11,7 +11,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => (float)samples / frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -30,13 +29,6 @@ namespace UnityEngine
         {
             int start = offsetSamples * channels;
             Array.Copy(data, 0, m_data, start, Math.Min(data.Length, m_data.Length - start));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            Array.Copy(m_data, start, data, 0, Math.Min(data.Length, m_data.Length - start));
             return true;
         }
     }
@@ -142,11 +134,6 @@ namespace UnityEngine
                 throw new ArgumentException("Array size must be at least width*height");
             }
             Array.Copy(colors, m_pixels, m_pixels.Length);
-        }
-
-        public Color[] GetPixels()
-        {
-            return (Color[])m_pixels.Clone();
         }
 
         // There is no GPU copy to update.

@@ -271,8 +271,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
-
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -326,7 +324,6 @@ namespace UnityEngine
         internal virtual bool NeedsRectTransform => false;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
@@ -409,11 +406,7 @@ namespace UnityEngine
             return new Vector3(p.x / localScale.x, p.y / localScale.y, p.z / localScale.z);
         }
 
-        public Transform parent
-        {
-            get => m_parent;
-            set => SetParent(value);
-        }
+        public Transform parent => m_parent;
 
         public Transform root => m_parent == null ? this : m_parent.root;
 
@@ -534,12 +527,10 @@ namespace UnityEngine
         public static float time => (float)s_time;
         public static float unscaledTime => (float)s_time;
         public static float deltaTime => 1f / 60f;
-        public static int frameCount { get; private set; }
 
         internal static void Advance()
         {
             s_time += 1.0 / 60.0;
-            frameCount++;
         }
     }
 

@@ -23,6 +23,7 @@ namespace PingMaker.Example
         public Camera Camera { get; private set; }
         public Player LocalPlayer { get; private set; }
         private readonly TextWriter m_out;
+        private List<BepInEx.BaseUnityPlugin> m_plugins;
         private bool m_secondaryAttack;
 
         static World()
@@ -30,6 +31,7 @@ namespace PingMaker.Example
             MessageHud.OnMessage += (type, text) => Current?.Print($"[HUD {type}] {text}");
             AudioSource.OnPlayed += play => Current?.Print($"[звук] {play.Clip.name} громкость {F(play.Volume)} в {V(play.Position)}");
             ZRoutedRpc.OnSent += rpc => Current?.Print($"[RPC → {(rpc.Target == 0L ? "всем" : rpc.Target.ToString())}] {rpc.Method} {string.Join(" ", rpc.Args.Select(Arg))}");
+            ZRoutedRpc.OnDropped += (method, reason) => Current?.Print($"[сеть] RPC {method} отброшен: {reason}");
         }
 
         private World(TextWriter output)
@@ -45,6 +47,7 @@ namespace PingMaker.Example
         {
             Current = null;
             EngineLoop.Quit();
+            InventoryGui.s_visible = StoreGui.s_visible = global::Console.s_visible = false;
             var world = new World(output);
             Current = world;
 
@@ -70,8 +73,9 @@ namespace PingMaker.Example
             new GameObject("Menu").AddComponent<Menu>();
             new GameObject("Minimap").AddComponent<Minimap>();
             new GameObject("PlayerController").AddComponent<PlayerController>();
+            new GameObject("Chat").AddComponent<Chat>();
 
-            Chainloader.LoadPlugins(typeof(PingMakerPlugin).Assembly);
+            world.m_plugins = Chainloader.LoadPlugins(typeof(PingMakerPlugin).Assembly);
 
             new GameObject("Game").AddComponent<Game>();
             world.Frames(1);
@@ -120,9 +124,11 @@ namespace PingMaker.Example
                     Character.Spawn(a[1], int.Parse(a[2]), new Vector3(P(a[3]), P(a[4]), P(a[5])));
                     break;
                 case "kill":
-                    var target = Character.GetAllCharacters().FirstOrDefault(c => c.GetHoverName() == a[1] && !c.IsDead());
-                    if (target == null) Print("[мир] нет существа " + a[1]);
-                    else target.Die();
+                    Creature(a[1])?.Die();
+                    break;
+                case "move":
+                    var walker = Creature(a[1]);
+                    if (walker != null) walker.transform.position = new Vector3(P(a[2]), P(a[3]), P(a[4]));
                     break;
                 case "peer":
                     ZNet.instance.SetPeer(a[1], new Vector3(P(a[2]), P(a[3]), P(a[4])));
@@ -132,8 +138,21 @@ namespace PingMaker.Example
                     break;
                 case "peerping":
                     ColorUtility.TryParseHtmlString("#" + a[5], out Color color);
-                    var data = new PingPackageData(new Vector3(P(a[2]), P(a[3]), P(a[4])), ZDOID.None, PingCategory.World, color, a[1], 20f);
+                    var position = new Vector3(P(a[2]), P(a[3]), P(a[4]));
+                    var data = new PingPackageData(position, ZDOID.None, PingCategory.World, color, a[1], 20f);
+                    if (a.Length > 6)
+                    {
+                        var creature = Creature(a[6]);
+                        if (creature == null) break;
+                        data = new PingPackageData(position, creature.GetZDOID(), PingCategory.Creature, color, a[1], 20f, creature.GetHoverName(), creature.GetLevel());
+                    }
                     ZRoutedRpc.instance.Deliver(ZNet.instance.GetPeerID(a[1]), NetworkSync.RPC_PING_NAME, data.ToZPackage());
+                    break;
+                case "zdo":
+                    var zdo = ZDOMan.instance.GetZDO(ZNet.instance.GetPlayerList().Find(p => p.m_name == a[1]).m_characterID);
+                    if (zdo == null) Print("[мир] нет игрока " + a[1]);
+                    else if (int.TryParse(a[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out int number)) zdo.Set(a[2], number);
+                    else zdo.Set(a[2], a[3]);
                     break;
                 case "click":
                     Click(rest);
@@ -154,6 +173,17 @@ namespace PingMaker.Example
                 case "map":
                     Minimap.SetLargeMapOpen(!Minimap.IsOpen());
                     break;
+                case "window":
+                    if (a[1] == "inventory") InventoryGui.s_visible = !InventoryGui.s_visible;
+                    else if (a[1] == "store") StoreGui.s_visible = !StoreGui.s_visible;
+                    else if (a[1] == "chat") Chat.instance.m_hasFocus = !Chat.instance.m_hasFocus;
+                    else if (a[1] == "console") global::Console.s_visible = !global::Console.s_visible;
+                    else Print("[мир] нет окна " + a[1]);
+                    break;
+                case "unload":
+                    // As the loader unloads a plug-in: its GameObject is destroyed.
+                    m_plugins.ForEach(plugin => UnityEngine.Object.Destroy(plugin.gameObject));
+                    break;
                 case "show":
                     Print(Show());
                     return;
@@ -162,6 +192,13 @@ namespace PingMaker.Example
                     return;
             }
             Frames(1);
+        }
+
+        private Character Creature(string name)
+        {
+            var creature = Character.GetAllCharacters().FirstOrDefault(c => c.GetHoverName() == name && !c.IsDead());
+            if (creature == null) Print("[мир] нет существа " + name);
+            return creature;
         }
 
         /// <summary>

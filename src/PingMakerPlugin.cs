@@ -163,12 +163,13 @@ namespace PingMaker
         static class GameCameraUpdateMouseCapturePatch
         {
             /// <summary>
-            /// Returning false skips the camera's own capture logic, so it cannot re-lock the
-            /// cursor. The cursor is unlocked and shown on every call instead.
+            /// While the settings window or the colour wheel is open, returning false skips the
+            /// camera's own capture logic, so it cannot re-lock the cursor. The cursor is unlocked
+            /// and shown on every call instead.
             /// </summary>
             static bool Prefix()
             {
-                if (PingSettingsGUI.IsOpen)
+                if (PingSettingsGUI.IsOpen || (RadialMenu.Instance != null && RadialMenu.Instance.IsOpen))
                 {
                     ZCursor.LockState = CursorLockMode.None;
                     ZCursor.Show();

@@ -144,9 +144,11 @@ public class ZRoutedRpc : MonoBehaviour
     public static ZRoutedRpc instance;
     public static readonly List<SentRpc> Sent = new List<SentRpc>();
     public static event Action<SentRpc> OnSent;
+    public static event Action<string, string> OnDropped;
 
     public long m_localPeerID;
-    private readonly Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
+    // Each handler first reads its arguments, then gives the call that runs it.
+    private readonly Dictionary<string, Func<object[], Action<long>>> m_functions = new Dictionary<string, Func<object[], Action<long>>>();
 
     private void Awake()
     {
@@ -163,12 +165,35 @@ public class ZRoutedRpc : MonoBehaviour
         }
     }
 
-    public void Register(string name, Action<long> f) => m_functions[name] = (sender, args) => f(sender);
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, args) => f(sender, Arg<T>(args[0]));
-    public void Register<T1, T2>(string name, Action<long, T1, T2> f) => m_functions[name] = (sender, args) => f(sender, Arg<T1>(args[0]), Arg<T2>(args[1]));
+    public void Register(string name, Action<long> f) => m_functions[name] = args => sender => f(sender);
 
-    // An argument is read as the type the handler takes, as a package's reader would.
-    private static T Arg<T>(object arg) => arg is T value ? value : (T)Convert.ChangeType(arg, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+    public void Register<T>(string name, Action<long, T> f) => m_functions[name] = args =>
+    {
+        T a = Arg<T>(args[0]);
+        return sender => f(sender, a);
+    };
+
+    public void Register<T1, T2>(string name, Action<long, T1, T2> f) => m_functions[name] = args =>
+    {
+        T1 a = Arg<T1>(args[0]);
+        T2 b = Arg<T2>(args[1]);
+        return sender => f(sender, a, b);
+    };
+
+    // An argument is read as the type the handler takes, as a package's reader would; a package
+    // is given as its bytes in hex.
+    private static T Arg<T>(object arg)
+    {
+        if (arg is T value)
+        {
+            return value;
+        }
+        if (typeof(T) == typeof(ZPackage))
+        {
+            return (T)(object)new ZPackage(Convert.FromHexString((string)arg));
+        }
+        return (T)Convert.ChangeType(arg, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+    }
 
     // Target 0 is everybody, this client included.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
@@ -182,12 +207,24 @@ public class ZRoutedRpc : MonoBehaviour
         }
     }
 
+    // An RPC whose arguments can't be read as the handler's types is dropped, as the game's network does.
     public void Deliver(long sender, string method, params object[] args)
     {
-        if (m_functions.TryGetValue(method, out Action<long, object[]> f))
+        if (!m_functions.TryGetValue(method, out Func<object[], Action<long>> read))
         {
-            f(sender, OverTheWire(args));
+            return;
         }
+        Action<long> call;
+        try
+        {
+            call = read(OverTheWire(args));
+        }
+        catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is IndexOutOfRangeException || ex is OverflowException)
+        {
+            OnDropped?.Invoke(method, ex.Message);
+            return;
+        }
+        call(sender);
     }
 
     // A package reaches its receiver as a fresh copy, read from its start.

@@ -235,7 +235,12 @@ public class GameCamera : MonoBehaviour
 
 public static class ZCursor
 {
-    public static CursorLockMode LockState { get; set; }
+    public static CursorLockMode LockState
+    {
+        get => Cursor.lockState;
+        set => Cursor.lockState = value;
+    }
+
     public static bool IsVisible { get; private set; } = true;
 
     public static void Show() => IsVisible = true;
@@ -388,7 +393,7 @@ public class Menu : MonoBehaviour
         menuEntriesParent = Utils.CreateUI("entries", m_root.transform);
         AddEntry("Continue", "$menu_continue");
         m_settingsButton = AddEntry("Settings", "$menu_settings");
-        AddEntry("Logout", "$menu_logout");
+        AddEntry("Logout", "$menu_logout").onClick.AddListener(Logout);
         m_root.SetActive(false);
     }
 
@@ -398,6 +403,15 @@ public class Menu : MonoBehaviour
         entry.GetComponent<Localize>().m_key = key;
         Utils.CreateUI("Text", entry, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>().text = key;
         return entry.GetComponent<Button>();
+    }
+
+    // Leaving the world ends the game's session object.
+    private void Logout()
+    {
+        if (Game.instance != null)
+        {
+            Destroy(Game.instance.gameObject);
+        }
     }
 
     private void OnDestroy()

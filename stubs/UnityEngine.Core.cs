@@ -546,7 +546,25 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_heldBefore = new HashSet<KeyCode>();
 
-        public static Vector3 mousePosition { get; set; }
+        private static Vector3 s_mousePosition;
+
+        // The pointer moves only while the cursor is free; a locked one stays at the screen's centre.
+        public static Vector3 mousePosition
+        {
+            get => s_mousePosition;
+            set
+            {
+                if (Cursor.lockState != CursorLockMode.Locked)
+                {
+                    s_mousePosition = value;
+                }
+            }
+        }
+
+        internal static void CenterPointer()
+        {
+            s_mousePosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+        }
 
         // Holds or releases a key between frames; the next frame sees the change.
         public static void SetKey(KeyCode key, bool held)
@@ -572,6 +590,25 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_held.Contains(key) && !s_heldBefore.Contains(key);
         public static bool GetKeyUp(KeyCode key) => !s_held.Contains(key) && s_heldBefore.Contains(key);
+    }
+
+    public static class Cursor
+    {
+        private static CursorLockMode s_lockState;
+
+        // Locking puts the pointer at the centre of the screen, where it stays once freed.
+        public static CursorLockMode lockState
+        {
+            get => s_lockState;
+            set
+            {
+                s_lockState = value;
+                if (value == CursorLockMode.Locked)
+                {
+                    Input.CenterPointer();
+                }
+            }
+        }
     }
 
     public static class Resources

@@ -23,8 +23,11 @@ namespace PingMaker.Tests
             ZRoutedRpc.Sent.Clear();
             MessageHud.Messages.Clear();
 
-            // The wheel opens round the crosshair (960, 540): right is Blue, down is Purple.
-            world.Run("press Mouse2", "wait 0.4", "mouse 1100 540", "release Mouse2");
+            // The wheel opens round the crosshair (960, 540) and frees the cursor: right is Blue, down is Purple.
+            world.Run("press Mouse2", "wait 0.4");
+            Assert.Contains("курсор None, виден", world.Show());
+            world.Run("mouse 1100 540", "release Mouse2");
+            Assert.Contains("курсор Locked, скрыт", world.Show());
             Assert.Contains(MessageHud.Messages, m => m.Type == MessageHud.MessageType.Center && m.Text.Contains("Синий") && m.Text.Contains("Astrid"));
             Assert.Equal(0, ModConfig.ActiveColorIndex.Value);
             Assert.Contains("ActiveColorIndex = 0", Config);
@@ -70,10 +73,14 @@ namespace PingMaker.Tests
         }
 
         [Fact]
-        public void RebindingThePingKeySavesTheNewKeyAndEscapeCancels()
+        public void RebindingThePingKeySavesTheNewKeyAndEscapeOrAClickCancels()
         {
             var world = WorldFixture.NewWorld(out _);
-            world.Run("press P", "release P", "click Колёсико мыши", "press F", "release F");
+            world.Run("press P", "release P", "click Колёсико мыши", "press Mouse0", "click НАЖМИТЕ КНОПКУ", "release Mouse0", "wait 0.1");
+            Assert.Equal(KeyCode.Mouse2, ModConfig.PingKey.Value);
+            Assert.Contains("[ ᚱ  Колёсико мыши (СКМ)  ᚱ ]", world.Show());
+
+            world.Run("click Колёсико мыши", "press F", "release F");
             Assert.Equal(KeyCode.F, ModConfig.PingKey.Value);
             Assert.Contains("KeyPingLocation = F", Config);
             Assert.Contains(MessageHud.Messages, m => m.Text.Contains("Клавиша пинга назначена на: <b>F</b>"));

@@ -40,7 +40,7 @@ namespace PingMaker.Tests
             Assert.Contains(ZRoutedRpc.Sent, r => r.Target == 0L && r.Method == NetworkSync.RPC_SYNC_COLOR && r.Args.SequenceEqual(new object[] { "Bjorn", 0 }));
             Assert.Contains(ZRoutedRpc.Sent, r => r.Target == 0L && r.Method == NetworkSync.RPC_SYNC_HEX && r.Args.SequenceEqual(new object[] { "Bjorn", "FFD91A" }));
 
-            world.Run("peer Anna 5 0 5", "peer Olga 6 0 6", "peer Sven 7 0 7");
+            world.Run("peer Anna 5 0 5", "peer Olga 6 0 6", "peer Sven 7 0 7", "peer Erik 3 0 3", "peer Harald 2 0 9");
             int sent = ZRoutedRpc.Sent.Count;
             world.Run("rpc Anna PingMaker_RequestColors");
             var replies = ZRoutedRpc.Sent.Skip(sent).ToList();
@@ -48,13 +48,16 @@ namespace PingMaker.Tests
             Assert.All(replies, r => Assert.Equal(ZNet.instance.GetPeerID("Anna"), r.Target));
 
             world.Run("rpc Anna PingMaker_SyncHex Anna AB12CD", "rpc Olga PingMaker_SyncColor Olga 4");
-            var sven = ZNet.instance.GetPlayerList().Find(p => p.m_name == "Sven");
-            ZDOMan.instance.GetZDO(sven.m_characterID).Set("PingMaker_ColorHex", "C0FFEE");
+            // A hex that doesn't parse falls back to the index; an index off the palette to the hash.
+            world.Run("zdo Sven PingMaker_ColorHex C0FFEE", "zdo Erik PingMaker_ColorHex XYZ", "zdo Erik PingMaker_Color 5", "zdo Harald PingMaker_Color 77");
             // PeriodicSync runs every 6 s.
             world.Run("wait 6.1");
             Assert.Equal("AB12CD", Hex(NetworkSync.GetPlayerColor("Anna")));
             Assert.Equal(PlayerColors.Palette[4].Color, NetworkSync.GetPlayerColor("Olga"));
             Assert.Equal("C0FFEE", Hex(NetworkSync.PlayerColorsMap["Sven"]));
+            Assert.Equal(PlayerColors.Palette[5].Color, NetworkSync.PlayerColorsMap["Erik"]);
+            Assert.False(NetworkSync.PlayerColorsMap.ContainsKey("Harald"));
+            Assert.Equal(PlayerColors.Palette[NetworkSync.GetDeterministicColorIndex("Harald")].Color, NetworkSync.GetPlayerColor("Harald"));
             Assert.Equal(PlayerColors.Palette[NetworkSync.GetDeterministicColorIndex("Ulf")].Color, NetworkSync.GetPlayerColor("Ulf"));
         }
 
@@ -63,12 +66,10 @@ namespace PingMaker.Tests
         {
             var world = WorldFixture.NewWorld(out _);
             Assert.NotEmpty(NetworkSync.PlayerColorsMap);
-            Object.Destroy(Game.instance.gameObject);
-            world.Run("wait 0.1");
+            world.Run("menu", "click Выход", "wait 0.1");
             Assert.Empty(NetworkSync.PlayerColorsMap);
 
-            Object.Destroy(PingMakerPlugin.Instance.gameObject);
-            world.Run("wait 0.1");
+            world.Run("unload", "wait 0.1");
             Assert.DoesNotContain(PingMakerPlugin.ModGUID, Owners("Start"));
 
             world = WorldFixture.NewWorld(out _);

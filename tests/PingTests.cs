@@ -39,8 +39,7 @@ namespace PingMaker.Tests
             Assert.Contains("свечение", Line(show, "[мир] Boar ур.3"));
             float x = Ui(show, "Bjorn", "LaserPoint")[0];
 
-            Character.GetAllCharacters().Single(c => c.GetHoverName() == "Boar").transform.position = new Vector3(3f, 0f, 10f);
-            world.Run("wait 0.1");
+            world.Run("move Boar 3 0 10", "wait 0.1");
             Assert.True(Ui(world.Show(), "Bjorn", "LaserPoint")[0] > x + 100f);
 
             world.Run("kill Boar", "wait 0.1");
@@ -49,7 +48,7 @@ namespace PingMaker.Tests
         }
 
         [Fact]
-        public void PeerPingShowsTheirColourAndMalformedPackageIsDropped()
+        public void PeerPingShowsTheirColourOnThePlaceOrCreatureAndMalformedPackageIsDropped()
         {
             var world = WorldFixture.NewWorld(out _);
             world.Run("peer Astrid 5 0 5");
@@ -58,24 +57,27 @@ namespace PingMaker.Tests
             System.Console.SetOut(console);
             try
             {
-                var shortPackage = new ZPackage();
-                shortPackage.Write(7);
-                ZRoutedRpc.instance.Deliver(ZNet.instance.GetPeerID("Astrid"), "PingMaker_WorldPing", shortPackage);
-                world.Run("wait 0.1");
+                world.Run("rpc Astrid PingMaker_WorldPing 0700000000", "wait 0.1");
             }
             finally
             {
                 System.Console.SetOut(stdout);
             }
             Assert.DoesNotContain("PingMarker_", world.Show());
-            Assert.Contains("[Error", console.ToString());
+            Assert.Contains("Ошибка десериализации PingPackage", console.ToString());
 
             world.Run("peerping Astrid 0 0 10 FF0000");
             Assert.Contains("\"Astrid\" цвет FF0000", Line(world.Show(), "/PlayerText"));
+
+            world.Run("creature Boar 3 2 0 12", "peerping Astrid 2 0 12 FF0000 Boar", "wait 0.1");
+            string show = world.Show();
+            Assert.Contains("\"Boar (★2)\"", Line(show, "/TitleText"));
+            Assert.Contains("цвет FF0000", Line(show, "/CreatureRing"));
+            Assert.Contains("свечение", Line(show, "[мир] Boar ур.3"));
         }
 
         [Fact]
-        public void PingPackageKeepsItsWireLayoutReadsTheOlderFormAndRefusesNaN()
+        public void PingPackageKeepsItsWireLayoutReadsTheOlderFormAndRefusesNaNOrInfinity()
         {
             var data = new PingPackageData(new Vector3(1f, 2f, 3f), new ZDOID(7L, 9u), PingCategory.Creature, new Color(0.1f, 0.2f, 0.3f, 0.4f), "Astrid", 12f, "Boar", 3);
             byte[] bytes = data.ToZPackage().GetArray();
@@ -97,8 +99,11 @@ namespace PingMaker.Tests
             Assert.True(PingPackageData.TryDeserialize(new ZPackage(bytes[..^9]), out PingPackageData old));
             Assert.Equal(("Astrid", 12f, "", 1), (old.SenderName, old.Duration, old.TargetName, old.TargetLevel));
 
-            data.WorldPosition.x = float.NaN;
-            Assert.False(PingPackageData.TryDeserialize(new ZPackage(data.ToZPackage().GetArray()), out _));
+            foreach (var bad in new[] { new Vector3(float.NaN, 0f, 0f), new Vector3(0f, float.NaN, 0f), new Vector3(0f, 0f, float.PositiveInfinity) })
+            {
+                data.WorldPosition = bad;
+                Assert.False(PingPackageData.TryDeserialize(new ZPackage(data.ToZPackage().GetArray()), out _));
+            }
         }
 
         [Fact]
@@ -149,6 +154,15 @@ namespace PingMaker.Tests
             float[] behind = Ui(show, "Eirik", "Arrow");
             Assert.True(behind[0] > Screen.width / 2f);
             Assert.InRange(behind[2], 225f, 315f);
+
+            // Without the arrow, a target behind the camera still sticks to the border, not mid-screen.
+            ModConfig.ShowOffscreenArrow.Value = false;
+            world.Run("peerping Ulf 0 0 -20 0000FF", "wait 0.1");
+            show = world.Show();
+            float[] below = Ui(show, "Ulf", "LaserPoint");
+            Assert.Equal(Screen.width / 2f, below[0], 1);
+            Assert.Equal(50f * ModConfig.MarkerScale.Value, below[1], 1);
+            Assert.DoesNotContain("/Arrow", show);
         }
 
         private static string Line(string show, string part) => show.Split('\n').First(l => l.Contains(part));

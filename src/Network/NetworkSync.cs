@@ -115,7 +115,8 @@ namespace PingMaker.Network
                 }
 
                 // Страховка от выбросов и NaN координат
-                if (float.IsNaN(data.WorldPosition.x) || float.IsInfinity(data.WorldPosition.x)) return false;
+                Vector3 p = data.WorldPosition;
+                if (float.IsNaN(p.x) || float.IsInfinity(p.x) || float.IsNaN(p.y) || float.IsInfinity(p.y) || float.IsNaN(p.z) || float.IsInfinity(p.z)) return false;
                 return true;
             }
             catch (Exception ex)

@@ -95,7 +95,9 @@ namespace PingMaker.UI
                 var keys = (KeyCode[])Enum.GetValues(typeof(KeyCode));
                 foreach (var kc in keys)
                 {
-                    if (Input.GetKeyDown(kc) && kc != KeyCode.None)
+                    // The left button is skipped: it clicks the window's controls, and a click on
+                    // the rebinding button cancels.
+                    if (Input.GetKeyDown(kc) && kc != KeyCode.None && kc != KeyCode.Mouse0)
                     {
                         // Escape ends rebinding without changing the key. Any other key or mouse
                         // button becomes the ping key and is saved at once.

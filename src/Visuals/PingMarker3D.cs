@@ -399,7 +399,16 @@ namespace PingMaker.Visuals
             {
                 // The clamp keeps an on-screen marker inside the same padded area as the edge
                 // case. Without the arrow option, an off-screen target also lands here and sticks
-                // to the border.
+                // to the border. One behind the camera is first moved out from the centre along its
+                // mirrored direction to the padded border, where the edge case puts it, so it never
+                // shows as if it lay ahead.
+                if (isBehind)
+                {
+                    Vector2 away = new Vector2(screenPos.x - screenW * 0.5f, screenPos.y - screenH * 0.5f);
+                    if (away.sqrMagnitude < 0.001f) away = Vector2.up;
+                    float reach = Mathf.Max(Mathf.Abs(away.x) / (screenW * 0.5f - padding), Mathf.Abs(away.y) / (screenH * 0.5f - padding));
+                    screenPos = new Vector3(screenW * 0.5f + away.x / reach, screenH * 0.5f + away.y / reach, screenPos.z);
+                }
                 targetScreenPoint = new Vector2(Mathf.Clamp(screenPos.x, padding, screenW - padding), Mathf.Clamp(screenPos.y, padding, screenH - padding));
                 if (m_arrowImage != null) m_arrowImage.gameObject.SetActive(false);
                 if (m_playerText != null) m_playerText.gameObject.SetActive(true);

@@ -23,7 +23,6 @@ public readonly struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => this == other;
     public override bool Equals(object obj) => obj is ZDOID other && this == other;
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public class ZDO
@@ -103,7 +102,6 @@ public class ZPackage
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data);
 
     public void Write(Vector3 v)
@@ -122,7 +120,6 @@ public class ZPackage
     // BinaryReader throws EndOfStreamException when a read goes past the end.
     public int ReadInt() => m_reader.ReadInt32();
     public float ReadSingle() => m_reader.ReadSingle();
-    public long ReadLong() => m_reader.ReadInt64();
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());

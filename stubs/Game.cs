@@ -106,7 +106,6 @@ public class Player : Character
 
     public static Player m_localPlayer;
     public bool m_secondaryAttack;
-    public bool m_secondaryAttackHold;
 
     public static Player SpawnLocal(string name, Vector3 position)
     {
@@ -144,7 +143,6 @@ public class Player : Character
     public void SetControls(bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold)
     {
         m_secondaryAttack = secondaryAttack;
-        m_secondaryAttackHold = secondaryAttackHold;
     }
 
     public override bool IsPlayer() => true;
@@ -351,7 +349,6 @@ public class Localize : MonoBehaviour
 {
     private static readonly Dictionary<string, string> s_texts = new Dictionary<string, string>
     {
-        { "$menu_continue", "Продолжить" },
         { "$menu_settings", "Настройки" },
         { "$menu_logout", "Выход" }
     };
@@ -391,7 +388,6 @@ public class Menu : MonoBehaviour
         instance = this;
         m_root = Utils.CreateUI("root", transform).gameObject;
         menuEntriesParent = Utils.CreateUI("entries", m_root.transform);
-        AddEntry("Continue", "$menu_continue");
         m_settingsButton = AddEntry("Settings", "$menu_settings");
         AddEntry("Logout", "$menu_logout").onClick.AddListener(Logout);
         m_root.SetActive(false);
@@ -437,7 +433,6 @@ public class Minimap : MonoBehaviour
 {
     public enum PinType
     {
-        None,
         Player,
         Ping
     }
@@ -451,7 +446,6 @@ public class Minimap : MonoBehaviour
     {
         public string m_name;
         public Vector3 m_pos;
-        public PinType m_type;
         public Sprite m_icon;
         public bool m_animate;
         public bool m_doubleSize;
@@ -514,7 +508,7 @@ public class Minimap : MonoBehaviour
 
     private PinData CreatePin(Vector3 pos, PinType type, string name)
     {
-        PinData pin = new PinData { m_name = name, m_pos = pos, m_type = type, m_NamePinData = new PinNameData() };
+        PinData pin = new PinData { m_name = name, m_pos = pos, m_NamePinData = new PinNameData() };
         pin.m_uiElement = Utils.CreateUI(name, m_pinRoot, typeof(Image));
         pin.m_iconElement = pin.m_uiElement.GetComponent<Image>();
         pin.m_NamePinData.PinNameText = Utils.CreateUI("name", pin.m_uiElement, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();

@@ -31,11 +31,9 @@ namespace UnityEngine
 
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
 
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         internal static List<T> Live<T>() => s_live.OfType<T>().ToList();
 
@@ -331,7 +329,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -385,11 +383,7 @@ namespace UnityEngine
             set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
@@ -420,8 +414,6 @@ namespace UnityEngine
                 m_parent.m_children.Insert(Mathf.Clamp(index, 0, m_parent.m_children.Count), this);
             }
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -645,12 +637,12 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         private const float NearClipPlane = 0.3f;
+        private const float FieldOfView = 60f;
 
-        public float fieldOfView { get; set; } = 60f;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
 
-        private float Focal => 1f / (float)Math.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
+        private float Focal => 1f / (float)Math.Tan(FieldOfView * Mathf.Deg2Rad * 0.5f);
         private float Aspect => (float)pixelWidth / pixelHeight;
 
         // Pixels from the bottom left; z is the depth in front of the camera (negative behind).
@@ -720,7 +712,7 @@ namespace UnityEngine
 
     public abstract class Collider : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
         public abstract Bounds bounds { get; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }

@@ -15,8 +15,6 @@ namespace UnityEngine
             public string Text;
             public float Value;
             public bool On;
-            public Color Background;
-            public Color Content;
         }
 
         internal class UserAction
@@ -34,11 +32,7 @@ namespace UnityEngine
         public static Color backgroundColor { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
 
-        public static GUISkin skin
-        {
-            get { return s_skin ??= new GUISkin(); }
-            set { s_skin = value; }
-        }
+        public static GUISkin skin => s_skin ??= new GUISkin();
 
         public static void Click(string text)
         {
@@ -85,7 +79,7 @@ namespace UnityEngine
 
         internal static Control Record(string kind, string text)
         {
-            var control = new Control { Kind = kind, Text = text, Background = backgroundColor, Content = contentColor };
+            var control = new Control { Kind = kind, Text = text };
             Drawn.Add(control);
             return control;
         }

@@ -95,9 +95,7 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode
         {
-            ConstantPixelSize,
-            ScaleWithScreenSize,
-            ConstantPhysicalSize
+            ScaleWithScreenSize = 1
         }
 
         public ScaleMode uiScaleMode { get; set; }

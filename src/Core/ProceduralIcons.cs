@@ -72,7 +72,7 @@ namespace PingMaker.Core
         public static Sprite GetCheckmarkSprite()
         {
             return BuildSprite(ref s_checkmark, 64, Color.white, (x, y) =>
-                Soft(Math.Min(Segment(x, y, -20f, 2f, -7f, -12f), Segment(x, y, -7f, -12f, 21f, 17f)) - 5f, 1.25f));
+                Soft(Mathf.Min(Segment(x, y, -20f, 2f, -7f, -12f), Segment(x, y, -7f, -12f, 21f, 17f)) - 5f, 1.25f));
         }
 
         // Мягкий ореол: квадратичное затухание от центра к краю
@@ -157,7 +157,7 @@ namespace PingMaker.Core
             {
                 for (int x = 0; x < size; x++)
                 {
-                    int e = Math.Min(Math.Min(x, y), Math.Min(size - 1 - x, size - 1 - y));
+                    int e = Mathf.Min(Mathf.Min(x, y), Mathf.Min(size - 1 - x, size - 1 - y));
                     Color c;
                     if (e == 0) c = new Color(fill.r * 0.4f, fill.g * 0.4f, fill.b * 0.4f, 1f);
                     else if (e <= frame) c = edge;
@@ -191,14 +191,14 @@ namespace PingMaker.Core
 
         private static float Len(float x, float y)
         {
-            return (float)Math.Sqrt(x * x + y * y);
+            return Mathf.Sqrt(x * x + y * y);
         }
 
         // Vertices counter-clockwise. The largest of the three side distances is exact near the
         // sides, which is all the soft edge needs.
         private static float Tri(float x, float y, float ax, float ay, float bx, float by, float cx, float cy)
         {
-            return Math.Max(Side(x, y, ax, ay, bx, by), Math.Max(Side(x, y, bx, by, cx, cy), Side(x, y, cx, cy, ax, ay)));
+            return Mathf.Max(Side(x, y, ax, ay, bx, by), Mathf.Max(Side(x, y, bx, by, cx, cy), Side(x, y, cx, cy, ax, ay)));
         }
 
         private static float Side(float x, float y, float ax, float ay, float bx, float by)
@@ -222,7 +222,7 @@ namespace PingMaker.Core
         {
             float body = Tri(x, y, 0f, 28f, -22f, -24f, 22f, -24f);
             float notch = Tri(x, y, 0f, -10f, -40f, -35.5f, 40f, -35.5f);
-            return Math.Max(body, -notch);
+            return Mathf.Max(body, -notch);
         }
     }
 }

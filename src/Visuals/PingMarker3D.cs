@@ -352,13 +352,17 @@ namespace PingMaker.Visuals
                                screenPos.y < padding || screenPos.y > screenH - padding;
 
             Vector2 targetScreenPoint;
+            Vector2 dir = Vector2.up;
+            bool showArrow = isOffscreen && ModConfig.ShowOffscreenArrow.Value;
 
-            if (isOffscreen && ModConfig.ShowOffscreenArrow.Value)
+            // A target behind the camera takes the edge point even without the arrow: clamped, its
+            // mirrored point could land mid-screen, as if it lay ahead.
+            if (showArrow || isBehind)
             {
                 // Вычисляем вектор направления к краю экрана
                 Vector2 centerScreen = new Vector2(screenW * 0.5f, screenH * 0.5f);
                 Vector2 rawPos = new Vector2(screenPos.x, screenPos.y);
-                Vector2 dir = rawPos - centerScreen;
+                dir = rawPos - centerScreen;
 
                 // Stops Normalize from running on a zero vector when the point sits at the screen
                 // center.
@@ -378,7 +382,17 @@ namespace PingMaker.Visuals
                 float t = Mathf.Min(tX, tY);
 
                 targetScreenPoint = centerScreen + dir * t;
+            }
+            else
+            {
+                // The clamp keeps an on-screen marker inside the same padded area as the edge
+                // case. Without the arrow option, an off-screen target also lands here and sticks
+                // to the border.
+                targetScreenPoint = new Vector2(Mathf.Clamp(screenPos.x, padding, screenW - padding), Mathf.Clamp(screenPos.y, padding, screenH - padding));
+            }
 
+            if (showArrow)
+            {
                 // Активируем стрелку наведения
                 if (m_arrowImage != null && m_arrowRect != null)
                 {
@@ -397,19 +411,6 @@ namespace PingMaker.Visuals
             }
             else
             {
-                // The clamp keeps an on-screen marker inside the same padded area as the edge
-                // case. Without the arrow option, an off-screen target also lands here and sticks
-                // to the border. One behind the camera is first moved out from the centre along its
-                // mirrored direction to the padded border, where the edge case puts it, so it never
-                // shows as if it lay ahead.
-                if (isBehind)
-                {
-                    Vector2 away = new Vector2(screenPos.x - screenW * 0.5f, screenPos.y - screenH * 0.5f);
-                    if (away.sqrMagnitude < 0.001f) away = Vector2.up;
-                    float reach = Mathf.Max(Mathf.Abs(away.x) / (screenW * 0.5f - padding), Mathf.Abs(away.y) / (screenH * 0.5f - padding));
-                    screenPos = new Vector3(screenW * 0.5f + away.x / reach, screenH * 0.5f + away.y / reach, screenPos.z);
-                }
-                targetScreenPoint = new Vector2(Mathf.Clamp(screenPos.x, padding, screenW - padding), Mathf.Clamp(screenPos.y, padding, screenH - padding));
                 if (m_arrowImage != null) m_arrowImage.gameObject.SetActive(false);
                 if (m_playerText != null) m_playerText.gameObject.SetActive(true);
                 if (m_titleText != null) m_titleText.gameObject.SetActive(true);

@@ -206,7 +206,8 @@ namespace PingMaker.UI
             string bindText = m_isRebinding ? ">>> ᛉ НАЖМИТЕ КНОПКУ МЫШИ / КЛАВИАТУРЫ ᛉ <<<" : "[ ᚱ  " + FormatKeyCodeName(ModConfig.PingKey.Value) + "  ᚱ ]";
             var bindStyle = m_isRebinding ? m_rebindButtonStyle : m_buttonStyle;
             // IMGUI buttons fire on mouse release. The press that started rebinding is therefore
-            // already past, and only the next press is captured. Clicking again cancels.
+            // already past, and only the next press other than the left button is captured.
+            // Clicking again cancels.
             if (GUILayout.Button(bindText, bindStyle!, GUILayout.Height(34f)))
             {
                 m_isRebinding = !m_isRebinding;

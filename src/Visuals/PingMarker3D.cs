@@ -40,6 +40,7 @@ namespace PingMaker.Visuals
         private Text m_playerText;
         private Text m_distanceText;
         private Text m_titleText;
+        private Font m_font;
 
         public PingPackageData Data => m_data;
         public string SenderName => m_data.SenderName;
@@ -174,7 +175,9 @@ namespace PingMaker.Visuals
             // Hidden at first. Update shows it only while the marker is pinned to the screen edge.
             arrowObj.SetActive(false);
 
+            // Each marker makes its own font, and OnDestroy releases it.
             Font defaultFont = Font.CreateDynamicFontFromOSFont("Arial", 14);
+            m_font = defaultFont;
 
             // 5. Имя игрока
             if (ModConfig.ShowPlayerName.Value && !string.IsNullOrEmpty(m_data.SenderName))
@@ -476,8 +479,8 @@ namespace PingMaker.Visuals
         }
 
         /// <summary>
-        /// Runs on every removal path, so the death unsubscribe and map pin removal need no other
-        /// call site.
+        /// Runs on every removal path, so the death unsubscribe, map pin removal and font release
+        /// need no other call site.
         /// </summary>
         private void OnDestroy()
         {
@@ -495,6 +498,12 @@ namespace PingMaker.Visuals
             {
                 Minimap.instance.RemovePin(MapPin);
                 MapPin = null;
+            }
+
+            if (m_font != null)
+            {
+                Destroy(m_font);
+                m_font = null;
             }
         }
     }

@@ -7,6 +7,7 @@ using PingMaker.Core;
 using PingMaker.UI;
 using PingMaker.Configuration;
 using PingMaker.Network;
+using PingMaker.Visuals;
 
 namespace PingMaker
 {
@@ -193,7 +194,7 @@ namespace PingMaker
 
                 if (Minimap.instance != null)
                 {
-                    PingMaker.Visuals.PlayerMapTracker.UpdateMinimap(Minimap.instance);
+                    PlayerMapTracker.UpdateMinimap(Minimap.instance);
                 }
             }
         }
@@ -205,7 +206,7 @@ namespace PingMaker
             {
                 if (Minimap.instance != null)
                 {
-                    PingMaker.Visuals.PlayerMapTracker.UpdateLocalPlayer(Minimap.instance);
+                    PlayerMapTracker.UpdateLocalPlayer(Minimap.instance);
                 }
             }
         }

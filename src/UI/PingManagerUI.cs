@@ -75,7 +75,7 @@ namespace PingMaker.UI
                     if (targetCreature != null)
                     {
                         trackedTransform = targetCreature.transform;
-                        PingMaker.Visuals.CreatureHighlighter.ApplyHighlight(targetCreature, data.PingColor, ModConfig.CreatureHighlightDuration.Value);
+                        CreatureHighlighter.ApplyHighlight(targetCreature, data.PingColor, ModConfig.CreatureHighlightDuration.Value);
                     }
                 }
             }
@@ -103,7 +103,7 @@ namespace PingMaker.UI
                         mapPin.m_animate = true;
                         mapPin.m_doubleSize = true;
 
-                        var whiteSprite = Core.ProceduralIcons.GetWhiteMapPingSprite();
+                        var whiteSprite = ProceduralIcons.GetWhiteMapPingSprite();
                         // Both the pin data and its existing UI image get the white sprite, so the
                         // image colour shows exactly as the ping colour.
                         mapPin.m_icon = whiteSprite;
@@ -132,7 +132,7 @@ namespace PingMaker.UI
         /// </summary>
         public void UpdateMapPinsColor()
         {
-            var whiteSprite = Core.ProceduralIcons.GetWhiteMapPingSprite();
+            var whiteSprite = ProceduralIcons.GetWhiteMapPingSprite();
             for (int i = 0; i < m_activeMarkers.Count; i++)
             {
                 var marker = m_activeMarkers[i];

@@ -2,6 +2,7 @@ using System;
 using PingMaker.Configuration;
 using PingMaker.Core;
 using PingMaker.Network;
+using PingMaker.Visuals;
 using UnityEngine;
 
 namespace PingMaker.UI
@@ -598,7 +599,7 @@ namespace PingMaker.UI
 
             if (Minimap.instance != null)
             {
-                PingMaker.Visuals.PlayerMapTracker.UpdateLocalPlayer(Minimap.instance);
+                PlayerMapTracker.UpdateLocalPlayer(Minimap.instance);
             }
 
             if (Player.m_localPlayer != null)
@@ -637,7 +638,7 @@ namespace PingMaker.UI
 
             if (Minimap.instance != null)
             {
-                PingMaker.Visuals.PlayerMapTracker.UpdateLocalPlayer(Minimap.instance);
+                PlayerMapTracker.UpdateLocalPlayer(Minimap.instance);
             }
 
             if (Player.m_localPlayer != null)

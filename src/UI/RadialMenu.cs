@@ -204,12 +204,12 @@ namespace PingMaker.UI
                 }
                 else
                 {
-                    rt.position = (Vector3)screenCenter;
+                    rt.position = screenCenter;
                 }
             }
             else
             {
-                rt.position = (Vector3)screenCenter;
+                rt.position = screenCenter;
             }
 
             if (Player.m_localPlayer != null)

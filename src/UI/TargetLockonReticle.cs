@@ -160,7 +160,7 @@ namespace PingMaker.UI
                 return;
             }
 
-            Camera cam = global::Utils.GetMainCamera();
+            Camera cam = Utils.GetMainCamera();
             if (cam == null) return;
 
             Vector3 centerPoint = m_currentTarget.GetCenterPoint();

@@ -31,9 +31,9 @@ namespace PingMaker.Visuals
         private RectTransform m_laserPointRect;
 
         private RectTransform m_creatureRingRect;       // Динамическое кольцо существа
-        private UnityEngine.UI.Image m_creatureRingImage;
+        private Image m_creatureRingImage;
         private RectTransform m_creatureArrowRect;      // Динамический указатель
-        private UnityEngine.UI.Image m_creatureArrowImage;
+        private Image m_creatureArrowImage;
 
         private Image m_arrowImage;
         private RectTransform m_arrowRect;

@@ -1,5 +1,6 @@
 using HarmonyLib;
 using PingMaker.Configuration;
+using PingMaker.Core;
 using PingMaker.Network;
 using System.Collections.Generic;
 using UnityEngine;
@@ -84,7 +85,7 @@ namespace PingMaker.Visuals
             }
 
             if (playerPins == null || playerPins.Count == 0) return;
-            var arrowSprite = Core.ProceduralIcons.GetPlayerArrowMarkerSprite();
+            var arrowSprite = ProceduralIcons.GetPlayerArrowMarkerSprite();
 
             var players = Player.GetAllPlayers();
 
@@ -93,7 +94,7 @@ namespace PingMaker.Visuals
                 var pin = playerPins[i];
                 if (pin == null || string.IsNullOrEmpty(pin.m_name)) continue;
 
-                Color customColor = Network.NetworkSync.GetPlayerColor(pin.m_name);
+                Color customColor = NetworkSync.GetPlayerColor(pin.m_name);
 
                 if (pin.m_iconElement != null)
                 {

@@ -118,8 +118,7 @@ namespace PingMaker.Core
                 {
                     m_isHolding = true;
                     TargetLockonReticle.Instance?.SetTarget(null);
-                    Vector2 screenPos = GetCrosshairScreenPoint();
-                    RadialMenu.Instance?.Open(screenPos);
+                    RadialMenu.Instance?.Open(GetCrosshairScreenPoint());
                 }
             }
 
@@ -161,8 +160,7 @@ namespace PingMaker.Core
 
         public static Ray GetAimRay(Camera cam)
         {
-            Vector3 screenCenter = GetCrosshairScreenPoint();
-            return cam.ScreenPointToRay(screenCenter);
+            return cam.ScreenPointToRay(GetCrosshairScreenPoint());
         }
 
         private bool IsInputBlocked()

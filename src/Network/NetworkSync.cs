@@ -552,8 +552,7 @@ namespace PingMaker.Network
             if (colorIndex >= 0 && colorIndex < PlayerColors.Palette.Length)
             {
                 // Out-of-range indices are ignored and leave any cached color as it is.
-                Color colorVal = PlayerColors.GetColorById(colorIndex).Color;
-                PlayerColorsMap[playerName] = colorVal;
+                PlayerColorsMap[playerName] = PlayerColors.GetColorById(colorIndex).Color;
 
                 if (Minimap.instance != null)
                 {

@@ -37,10 +37,7 @@ namespace PingMaker.UI
                     // A fresh event drops the listeners cloned from the settings button, which
                     // would otherwise still fire.
                     btn.onClick = new Button.ButtonClickedEvent();
-                    btn.onClick.AddListener(() => {
-                        var gui = PingSettingsGUI.Instance;
-                        gui?.Toggle();
-                    });
+                    btn.onClick.AddListener(() => PingSettingsGUI.Instance?.Toggle());
                 }
 
                 var localizedMbs = s_buttonObj.GetComponentsInChildren<MonoBehaviour>(true);

@@ -176,8 +176,7 @@ namespace PingMaker.Visuals
             arrowObj.SetActive(false);
 
             // Each marker makes its own font, and OnDestroy releases it.
-            Font defaultFont = Font.CreateDynamicFontFromOSFont("Arial", 14);
-            m_font = defaultFont;
+            m_font = Font.CreateDynamicFontFromOSFont("Arial", 14);
 
             // 5. Имя игрока
             if (ModConfig.ShowPlayerName.Value && !string.IsNullOrEmpty(m_data.SenderName))
@@ -188,7 +187,7 @@ namespace PingMaker.Visuals
                 playerRect.sizeDelta = new Vector2(180f, 22f);
                 playerRect.anchoredPosition = new Vector2(0f, 30f);
                 m_playerText = playerObj.GetComponent<Text>();
-                m_playerText.font = defaultFont;
+                m_playerText.font = m_font;
                 m_playerText.fontSize = 13;
                 m_playerText.fontStyle = FontStyle.Bold;
                 m_playerText.alignment = TextAnchor.MiddleCenter;
@@ -208,7 +207,7 @@ namespace PingMaker.Visuals
                 titleRect.sizeDelta = new Vector2(200f, 22f);
                 titleRect.anchoredPosition = new Vector2(0f, 46f);
                 m_titleText = titleObj.GetComponent<Text>();
-                m_titleText.font = defaultFont;
+                m_titleText.font = m_font;
                 m_titleText.fontSize = 12;
                 m_titleText.fontStyle = FontStyle.Bold;
                 m_titleText.alignment = TextAnchor.MiddleCenter;
@@ -234,7 +233,7 @@ namespace PingMaker.Visuals
                 // to the marker center.
                 distRect.anchoredPosition = new Vector2(0f, -28f);
                 m_distanceText = distObj.GetComponent<Text>();
-                m_distanceText.font = defaultFont;
+                m_distanceText.font = m_font;
                 m_distanceText.fontSize = 12;
                 m_distanceText.fontStyle = FontStyle.Bold;
                 m_distanceText.alignment = TextAnchor.MiddleCenter;
@@ -421,10 +420,9 @@ namespace PingMaker.Visuals
 
             if (PingManagerUI.Instance != null)
             {
-                Vector2 localPos;
                 // A null camera suits an overlay canvas. If the conversion fails, the raw screen
                 // point is used instead.
-                if (RectTransformUtility.ScreenPointToLocalPointInRectangle(PingManagerUI.Instance.CanvasRect, targetScreenPoint, null, out localPos))
+                if (RectTransformUtility.ScreenPointToLocalPointInRectangle(PingManagerUI.Instance.CanvasRect, targetScreenPoint, null, out Vector2 localPos))
                 {
                     m_rect.anchoredPosition = localPos;
                 }

@@ -332,8 +332,8 @@ namespace PingMaker.UI
             string presetName = ProceduralAudio.GetPresetName(ModConfig.PingSoundPreset.Value);
             if (GUILayout.Button("[  " + presetName + "  ]", m_buttonStyle!, GUILayout.Height(28f)))
             {
-                // Assumes five sound presets numbered 0–4. The new preset is previewed at once.
-                ModConfig.PingSoundPreset.Value = (ModConfig.PingSoundPreset.Value + 1) % 5;
+                // Cycles through the presets, and the new preset is previewed at once.
+                ModConfig.PingSoundPreset.Value = (ModConfig.PingSoundPreset.Value + 1) % ProceduralAudio.PresetCount;
                 // The preview volume is the product of both settings: 0.5 mine × 0.8 master plays
                 // at 0.4.
                 ProceduralAudio.PlayPreview(ModConfig.PingSoundPreset.Value, ModConfig.MyPingVolume.Value * ModConfig.AudioVolume.Value);

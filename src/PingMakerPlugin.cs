@@ -25,7 +25,7 @@ namespace PingMaker
         public static PingMakerPlugin Instance { get; private set; }
         public static BepInEx.Logging.ManualLogSource Log => Instance.Logger;
 
-        private Harmony _harmony;
+        private Harmony m_harmony;
 
         void Awake()
         {
@@ -38,15 +38,15 @@ namespace PingMaker
 
             // Patches go in after the config is bound, since patched methods read ModConfig
             // values.
-            _harmony = new Harmony(ModGUID);
-            _harmony.PatchAll();
+            m_harmony = new Harmony(ModGUID);
+            m_harmony.PatchAll();
 
             Log.LogInfo($"[PingMaker] Мод v{ModVersion} успешно инициализирован.");
         }
 
         void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            m_harmony?.UnpatchSelf();
         }
 
         // ======================================================================

@@ -340,7 +340,7 @@ namespace PingMaker.Core
         public static Character FindTargetCreature(Camera cam, float maxDistance)
         {
             Ray ray = GetAimRay(cam);
-            Vector3 targetPoint = GetCrosshairScreenPoint();
+            Vector3 crosshairPoint = GetCrosshairScreenPoint();
             int geoLayerMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "character", "character_net", "item", "vehicle", "Water");
 
             // 1. Прямой физический рейкаст по прицелу
@@ -404,7 +404,7 @@ namespace PingMaker.Core
                         continue;
                     }
 
-                    float pixelDist = Vector2.Distance(new Vector2(screenPos.x, screenPos.y), new Vector2(targetPoint.x, targetPoint.y));
+                    float pixelDist = Vector2.Distance(new Vector2(screenPos.x, screenPos.y), new Vector2(crosshairPoint.x, crosshairPoint.y));
                     // Candidates must lie within 38 px of the crosshair. The limit shrinks to each
                     // accepted distance, so the candidate closest on screen wins.
                     if (pixelDist < minScreenDistance)

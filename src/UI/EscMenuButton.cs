@@ -40,14 +40,14 @@ namespace PingMaker.UI
                     btn.onClick.AddListener(() => PingSettingsGUI.Instance?.Toggle());
                 }
 
-                var localizedMbs = s_buttonObj.GetComponentsInChildren<MonoBehaviour>(true);
-                for (int i = 0; i < localizedMbs.Length; i++)
+                var behaviours = s_buttonObj.GetComponentsInChildren<MonoBehaviour>(true);
+                for (int i = 0; i < behaviours.Length; i++)
                 {
                     // Localisation components are removed so they do not overwrite the custom
                     // label.
-                    if (localizedMbs[i] != null && localizedMbs[i].GetType().Name.ToLower().Contains("localize"))
+                    if (behaviours[i] != null && behaviours[i].GetType().Name.ToLower().Contains("localize"))
                     {
-                        Object.Destroy(localizedMbs[i]);
+                        Object.Destroy(behaviours[i]);
                     }
                 }
 

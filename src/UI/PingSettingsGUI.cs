@@ -604,8 +604,8 @@ namespace PingMaker.UI
 
             if (Player.m_localPlayer != null)
             {
-                var col = ColorUtility.ToHtmlStringRGB(def.Color);
-                Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, "[PingMaker] Выбран личный цвет: <color=#" + col + "><b>" + def.Name + "</b></color>");
+                var hex = ColorUtility.ToHtmlStringRGB(def.Color);
+                Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, "[PingMaker] Выбран личный цвет: <color=#" + hex + "><b>" + def.Name + "</b></color>");
             }
         }
 
@@ -643,8 +643,8 @@ namespace PingMaker.UI
 
             if (Player.m_localPlayer != null)
             {
-                var col32 = ColorUtility.ToHtmlStringRGB(col);
-                Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, "[PingMaker] Выбран свой уникальный цвет: <color=#" + col32 + "><b>#" + col32 + "</b></color>");
+                var hex = ColorUtility.ToHtmlStringRGB(col);
+                Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, "[PingMaker] Выбран свой уникальный цвет: <color=#" + hex + "><b>#" + hex + "</b></color>");
             }
         }
 

@@ -212,8 +212,8 @@ namespace PingMaker.Visuals
                 m_titleText.fontStyle = FontStyle.Bold;
                 m_titleText.alignment = TextAnchor.MiddleCenter;
                 // Level 1 gets no suffix, and level 3 shows " (★2)".
-                string levelPrefix = m_data.TargetLevel > 1 ? $" (★{m_data.TargetLevel - 1})" : "";
-                m_titleText.text = m_data.TargetName + levelPrefix;
+                string levelSuffix = m_data.TargetLevel > 1 ? $" (★{m_data.TargetLevel - 1})" : "";
+                m_titleText.text = m_data.TargetName + levelSuffix;
                 
                 // Цвет текста заголовка белый, контур выделяющий — в стиле живописного красного
                 m_titleText.color = Color.white;

@@ -11,19 +11,19 @@ namespace PingMaker.Configuration
     {
         public static ConfigEntry<KeyCode> PingKey;
         public static ConfigEntry<KeyCode> AlternativePingKey;
-        public static ConfigEntry<KeyCode> Key_ClearPings;
+        public static ConfigEntry<KeyCode> ClearPingsKey;
         public static ConfigEntry<KeyCode> SettingsKey;
 
-        public static ConfigEntry<KeyCode> Key_RadialMenu;
+        public static ConfigEntry<KeyCode> RadialMenuKey;
 
         public static ConfigEntry<float> PingDuration;
         public static ConfigEntry<float> MaxPingDistance;
         public static ConfigEntry<float> SoundDistance;
 
         public static ConfigEntry<string> PreferredColor;
-        public static ConfigEntry<float> Key_Red;
-        public static ConfigEntry<float> Key_Green;
-        public static ConfigEntry<float> Key_Blue;
+        public static ConfigEntry<float> ColorRed;
+        public static ConfigEntry<float> ColorGreen;
+        public static ConfigEntry<float> ColorBlue;
 
         public static ConfigEntry<bool> ShowPlayerName;
         public static ConfigEntry<bool> ShowDistance;
@@ -71,11 +71,11 @@ namespace PingMaker.Configuration
                 "Кнопка мыши для стандартного пинга местности (1 = ПКМ, 2 = СКМ, 3 = Mouse 4, 4 = Mouse 5, 5 = Mouse 5)");
             AlternativePingKey = config.Bind("Keys", "KeyPingCreature", KeyCode.Mouse3,
                 "Кнопка мыши для пинга существ и боссов (1 = ПКМ, 2 = СКМ, 3 = Mouse 4, 4 = Mouse 5, 5 = Mouse 5)");
-            Key_ClearPings = config.Bind("Keys", "KeyClearPings", KeyCode.LeftAlt,
+            ClearPingsKey = config.Bind("Keys", "KeyClearPings", KeyCode.LeftAlt,
                 "Очистка всех своих пингов");
             SettingsKey = config.Bind("Keys", "KeyToggleMenu", KeyCode.P,
                 "Открыть/Закрыть меню пингов");
-            Key_RadialMenu = config.Bind("Keys", "KeyRadialMenu", KeyCode.Mouse4,
+            RadialMenuKey = config.Bind("Keys", "KeyRadialMenu", KeyCode.Mouse4,
                 "Кнопка мыши для вызова кругового меню пингов (Mouse 1 = ПКМ, Mouse 2 = СКМ, Mouse 3 = Mouse 4, Mouse 4 = Mouse 5, Mouse 5 = Mouse 5)");
 
             // With AcceptableValueRange, BepInEx clamps out-of-range values, so a locally bound
@@ -95,11 +95,11 @@ namespace PingMaker.Configuration
 
             // Each channel is bound separately and clamped to 0..1. The default 1/0/0 matches the
             // default "Red" name above.
-            Key_Red = config.Bind("Settings", "Key_Red", 1.0f,
+            ColorRed = config.Bind("Settings", "Key_Red", 1.0f,
                 new ConfigDescription("Красная компонента цвета (0.0 - 1.0)", new AcceptableValueRange<float>(0f, 1f)));
-            Key_Green = config.Bind("Settings", "Key_Green", 0f,
+            ColorGreen = config.Bind("Settings", "Key_Green", 0f,
                 new ConfigDescription("Зеленая компонента цвета (0.0 - 1.0)", new AcceptableValueRange<float>(0f, 1f)));
-            Key_Blue = config.Bind("Settings", "Key_Blue", 0f,
+            ColorBlue = config.Bind("Settings", "Key_Blue", 0f,
                 new ConfigDescription("Синяя компонента цвета (0.0 - 1.0)", new AcceptableValueRange<float>(0f, 1f)));
 
             // Besides the marker size, PingMarker3D multiplies its 50 px screen-edge padding by

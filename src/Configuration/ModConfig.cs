@@ -37,7 +37,7 @@ namespace PingMaker.Configuration
         public static ConfigEntry<int> TargetReticleMode;
         public static ConfigEntry<string> ArrowColorHex;
 
-        // Новые опции сторонних мод-плагинов
+        // Иконки игроков на карте
         public static ConfigEntry<bool> ColorizeMapPlayers;
         public static ConfigEntry<int> PlayerMapIconScale; // 1 (10px), 2 (15px), 3 (20px)
         public static ConfigEntry<int> MapIconStyle;

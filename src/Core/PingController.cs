@@ -409,7 +409,7 @@ namespace PingMaker.Core
                     // accepted distance, so the candidate closest on screen wins.
                     if (pixelDist < minScreenDistance)
                     {
-                        // 4. Проверяем линию видимости от камеры до цели (isNowVisble)
+                        // 4. Проверяем линию видимости от камеры до цели
                         Vector3 toTarget = targetPos - ray.origin;
                         float dist = toTarget.magnitude;
                         // The check stops 0.2 m short of the center point, so geometry right at

@@ -25,7 +25,7 @@ namespace PingMaker.Network
         public string SenderName;
         public float Duration;
 
-        // Новые поля для детального отображения информации о зверушке
+        // Имя и уровень отмеченного существа
         public string TargetName;
         public int TargetLevel;
 

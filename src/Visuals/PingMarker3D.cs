@@ -102,7 +102,7 @@ namespace PingMaker.Visuals
             // The CanvasGroup lets the fade-out change the alpha of every child element at once.
             m_canvasGroup = gameObject.AddComponent<CanvasGroup>();
 
-            // 1. Лазерный Ореол
+            // Лазерный Ореол
             GameObject hazeObj = new GameObject("LaserHaze", typeof(RectTransform), typeof(Image));
             hazeObj.transform.SetParent(transform, false);
             m_laserHazeRect = hazeObj.GetComponent<RectTransform>();
@@ -115,7 +115,7 @@ namespace PingMaker.Visuals
             m_laserHazeImage.color = hazeColor;
             m_laserHazeImage.raycastTarget = false;
 
-            // 2. Лазерный Фокус
+            // Лазерный Фокус
             GameObject pointObj = new GameObject("LaserPoint", typeof(RectTransform), typeof(Image));
             pointObj.transform.SetParent(transform, false);
             m_laserPointRect = pointObj.GetComponent<RectTransform>();
@@ -126,7 +126,7 @@ namespace PingMaker.Visuals
             m_laserPointImage.color = m_data.PingColor;
             m_laserPointImage.raycastTarget = false;
 
-            // 3. Динамическое кольцо для существ и боссов
+            // Динамическое кольцо для существ и боссов
             if (m_data.Category == PingCategory.Creature && ModConfig.TargetReticleMode.Value != 2)
             {
                 GameObject ringObj = new GameObject("CreatureRing", typeof(RectTransform), typeof(Image));
@@ -139,7 +139,7 @@ namespace PingMaker.Visuals
                 m_creatureRingImage.color = m_data.PingColor;
                 m_creatureRingImage.raycastTarget = false;
 
-                // 4. Индикатор/Стрелка цели
+                // Индикатор/Стрелка цели
                 GameObject creatureArrowObj = new GameObject("CreatureArrow", typeof(RectTransform), typeof(Image));
                 creatureArrowObj.transform.SetParent(transform, false);
                 m_creatureArrowRect = creatureArrowObj.GetComponent<RectTransform>();
@@ -163,7 +163,7 @@ namespace PingMaker.Visuals
                 m_creatureArrowImage.raycastTarget = false;
             }
 
-            // 5. Стрелка направления (когда за пределами экрана)
+            // Стрелка направления (когда за пределами экрана)
             GameObject arrowObj = new GameObject("Arrow", typeof(RectTransform), typeof(Image));
             arrowObj.transform.SetParent(transform, false);
             m_arrowRect = arrowObj.GetComponent<RectTransform>();
@@ -178,7 +178,7 @@ namespace PingMaker.Visuals
             // Each marker makes its own font, and OnDestroy releases it.
             m_font = Font.CreateDynamicFontFromOSFont("Arial", 14);
 
-            // 5. Имя игрока
+            // Имя игрока
             if (ModConfig.ShowPlayerName.Value && !string.IsNullOrEmpty(m_data.SenderName))
             {
                 GameObject playerObj = new GameObject("PlayerText", typeof(RectTransform), typeof(Text), typeof(Outline));
@@ -198,7 +198,7 @@ namespace PingMaker.Visuals
                 playerOutline.effectDistance = new Vector2(1f, -1f);
             }
 
-            // 7. Заголовок (например, имя существа)
+            // Заголовок (например, имя существа)
             if (!string.IsNullOrEmpty(m_data.TargetName))
             {
                 GameObject titleObj = new GameObject("TitleText", typeof(RectTransform), typeof(Text), typeof(Outline));
@@ -222,7 +222,7 @@ namespace PingMaker.Visuals
                 titleOutline.effectDistance = new Vector2(1f, -1f);
             }
 
-            // 6. Расстояние
+            // Расстояние
             if (ModConfig.ShowDistance.Value)
             {
                 GameObject distObj = new GameObject("DistanceText", typeof(RectTransform), typeof(Text), typeof(Outline));
@@ -248,7 +248,6 @@ namespace PingMaker.Visuals
 
         private void Update()
         {
-            // 1. ACTIVE TARGET MATCHING (Dynamically hooking into active instance if synced)
             if (m_targetCharacter != null)
             {
                 // Checked before the timer so a dead target removes the marker at once, even
@@ -449,14 +448,14 @@ namespace PingMaker.Visuals
                 m_laserHazeRect.localScale = new Vector3(haloPulse, haloPulse, 1f);
             }
 
-            // 2. Вращение кольца вокруг цели (только для существ)
+            // Вращение кольца вокруг цели (только для существ)
             if (m_creatureRingRect != null)
             {
                 // Turns 20 degrees per second clockwise, one full turn every 18 s.
                 m_creatureRingRect.Rotate(0f, 0f, -20f * Time.deltaTime);
             }
 
-            // 3. Динамическое перемещение маркера/стрелки (динамика мощи)
+            // Динамическое перемещение маркера/стрелки (динамика мощи)
             if (m_creatureArrowRect != null)
             {
                 // sineMove spans ±3. The factor 0.707 (about 1/√2) splits it across x and y so the
